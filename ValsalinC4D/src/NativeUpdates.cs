@@ -87,9 +87,8 @@ namespace ValsalinC4D {
 
         internal static async Task<NativeUpdateRelease> Check(int host) {
             if (host <= 0) return null;
-            Encoding manifestEncoding = Encoding.UTF8;
             byte[] bytes = await Read(ManifestUrl, 32 * 1024).ConfigureAwait(false);
-            NativeUpdateRelease release = Validate(manifestEncoding.GetString(bytes));
+            NativeUpdateRelease release = Validate(Encoding.UTF8.GetString(bytes));
             return Compatible(release, host) && new Version(release.Version) > new Version(CurrentVersion) ? release : null;
         }
 
